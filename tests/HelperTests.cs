@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Reflection;
 using Framework.DACCreator;
 using Xunit;
 

@@ -1,6 +1,5 @@
 // Stand-in for DotNetScripting, an outside scripting library that no registry serves: only the
 // members that Framework.DACCreator calls, compiling through System.CodeDom.Compiler.
-using System;
 using System.CodeDom.Compiler;
 using System.Collections;
 using System.Reflection;
@@ -45,7 +44,6 @@ namespace DotNetScripting
       CodeDomProvider provider = CodeDomProvider.CreateProvider(languageType.ToString());
       CompilerParameters parameters = new CompilerParameters();
       parameters.OutputAssembly = assemblyPath;
-      parameters.GenerateInMemory = false;
       if (assemblies != null)
       {
         foreach (string assembly in assemblies)

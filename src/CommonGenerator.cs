@@ -96,16 +96,20 @@ namespace Framework.DACCreator
       doc.XmlResolver = null;
       try
       {
-        SqlConnection conn = new SqlConnection(this.ConnectionString);
-        string command = "exec GetTableColumnsXML @tableName";
-        SqlCommand SQLComm = new SqlCommand(command, conn);
-        SQLComm.Parameters.AddWithValue("@tableName", tableName);
-        conn.Open();
-        XmlReader rdr = SQLComm.ExecuteXmlReader();
-        // Moves the reader onto the first node so ReadOuterXml returns the whole root element
-        // produced by the stored procedure.
-        rdr.Read();
-        doc.LoadXml((rdr.ReadOuterXml()));
+        using (SqlConnection conn = new SqlConnection(this.ConnectionString))
+        {
+          string command = "exec GetTableColumnsXML @tableName";
+          SqlCommand SQLComm = new SqlCommand(command, conn);
+          SQLComm.Parameters.AddWithValue("@tableName", tableName);
+          conn.Open();
+          using (XmlReader rdr = SQLComm.ExecuteXmlReader())
+          {
+            // Moves the reader onto the first node so ReadOuterXml returns the whole root element
+            // produced by the stored procedure.
+            rdr.Read();
+            doc.LoadXml((rdr.ReadOuterXml()));
+          }
+        }
       }
       catch (Exception exc)
       {
@@ -126,19 +130,23 @@ namespace Framework.DACCreator
       doc.XmlResolver = null;
       try
       {
-        SqlConnection conn = new SqlConnection(this.ConnectionString);
-        string command = "exec GetTableCustomFieldsXML @tableName";
-        SqlCommand SQLComm = new SqlCommand(command, conn);
-        SQLComm.Parameters.AddWithValue("@tableName", tableName);
-        conn.Open();
-        XmlReader rdr = SQLComm.ExecuteXmlReader();
-        rdr.Read();
-        string s = rdr.ReadOuterXml();
-        // When the procedure yields no XML the document is left empty instead of letting LoadXml
-        // throw.
-        if (s != String.Empty)
+        using (SqlConnection conn = new SqlConnection(this.ConnectionString))
         {
-          doc.LoadXml(s);
+          string command = "exec GetTableCustomFieldsXML @tableName";
+          SqlCommand SQLComm = new SqlCommand(command, conn);
+          SQLComm.Parameters.AddWithValue("@tableName", tableName);
+          conn.Open();
+          using (XmlReader rdr = SQLComm.ExecuteXmlReader())
+          {
+            rdr.Read();
+            string s = rdr.ReadOuterXml();
+            // When the procedure yields no XML the document is left empty instead of letting LoadXml
+            // throw.
+            if (s != String.Empty)
+            {
+              doc.LoadXml(s);
+            }
+          }
         }
       }
       catch (Exception exc)

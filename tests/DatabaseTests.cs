@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Xml;
 using Framework.DACCreator;
+using Framework.DataAccess;
 using Xunit;
 
 namespace Framework.Tests
@@ -12,6 +13,24 @@ namespace Framework.Tests
   /// </summary>
   public class DatabaseTests
   {
+    /// <summary>
+    /// Runs the calls on a pool of its own that holds one connection, so a call that keeps its
+    /// connection makes the next one wait in vain.
+    /// </summary>
+    static void WithOneConnection(string pool, Action calls)
+    {
+      string connectionString = DataAccessComponent.ConnectionString;
+      DataAccessComponent.ConnectionString += ";Max Pool Size=1;Connect Timeout=2;Application Name=" + pool;
+      try
+      {
+        calls();
+      }
+      finally
+      {
+        DataAccessComponent.ConnectionString = connectionString;
+      }
+    }
+
     [Fact]
     public void GetTableStructureMarksPrimaryKey()
     {
@@ -24,6 +43,13 @@ namespace Framework.Tests
 
       Assert.Null(new CommonGenerator("Missing").GetTableStructure().DocumentElement);
       Assert.NotEmpty(CommonGenerator.ErrorMessages);
+
+      WithOneConnection("structure", () =>
+      {
+        new CommonGenerator("Missing").GetTableStructure();
+        new CommonGenerator("Employees").GetTableStructure();
+        Assert.NotNull(new CommonGenerator("Employees").GetTableStructure().DocumentElement);
+      });
     }
 
     [Fact]
@@ -41,6 +67,13 @@ namespace Framework.Tests
       // A name over 4000 characters goes to the server in the PLP form, and is too long there.
       Assert.Null(new CommonGenerator(new string('x', 4001)).GetTableCustomFieldsStructure().DocumentElement);
       Assert.Contains(CommonGenerator.ErrorMessages.ToArray(), m => ((string)m).Contains("pTableName"));
+
+      WithOneConnection("custom fields", () =>
+      {
+        new CommonGenerator(new string('x', 4001)).GetTableCustomFieldsStructure();
+        new CommonGenerator("Employees").GetTableCustomFieldsStructure();
+        Assert.NotNull(new CommonGenerator("Employees").GetTableCustomFieldsStructure().DocumentElement);
+      });
     }
 
     [Fact]

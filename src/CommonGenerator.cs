@@ -107,7 +107,7 @@ namespace Framework.DACCreator
             // Moves the reader onto the first node so ReadOuterXml returns the whole root element
             // produced by the stored procedure.
             rdr.Read();
-            doc.LoadXml((rdr.ReadOuterXml()));
+            doc.LoadXml(rdr.ReadOuterXml());
           }
         }
       }

@@ -256,8 +256,6 @@ namespace Framework.DACCreator
         XMLStructureNavigator = this.StructureDOM.DocumentElement.CreateNavigator();
 
         XSLT.Load(xslTemplatePath);
-        XmlNamespaceManager nsmgr = new XmlNamespaceManager(XSLT.NameTable);
-        nsmgr.AddNamespace("xsl", @"http://www.w3.org/1999/XSL/Transform");
 
         Resolver = new XmlUrlResolver();
 

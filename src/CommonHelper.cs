@@ -33,23 +33,23 @@ namespace Framework.DACCreator
     {
       ArrayList list = new ArrayList();
       Type tType = type;
-      Type nadAttributeType = typeof(Framework.FieldTypes.TableNameAttribute);
+      Type tableNameAttributeType = typeof(Framework.FieldTypes.TableNameAttribute);
       Assembly tAssembly = Assembly.GetAssembly(tType);
-      Assembly naAssembly = Assembly.GetAssembly(nadAttributeType);
-      Type[] at = naAssembly.GetTypes();
-      Type atInst = null;
+      Assembly attributeAssembly = Assembly.GetAssembly(tableNameAttributeType);
+      Type[] at = attributeAssembly.GetTypes();
+      Type attributeType = null;
       // The attribute type is looked up by name, ignoring case, in the assembly that defines
-      // TableNameAttribute; if none matches atInst stays null and GetCustomAttributes throws.
+      // TableNameAttribute; if none matches attributeType stays null and GetCustomAttributes throws.
       foreach (Type t in at)
         if (t.Name.ToLower() == "TableNameAttribute".ToLower())
         {
-          atInst = t;
+          attributeType = t;
           break;
         }
       at = tAssembly.GetTypes();
       foreach (Type t in tAssembly.GetTypes())
       {
-        object[] obj = t.GetCustomAttributes(atInst, false);
+        object[] obj = t.GetCustomAttributes(attributeType, false);
         string sTable = null;
         if (obj.Length > 0)
         {
@@ -75,23 +75,23 @@ namespace Framework.DACCreator
     public static ArrayList InitializeDACList(string assemblyName)
     {
       ArrayList list = new ArrayList();
-      Type nadAttributeType = typeof(Framework.FieldTypes.TableNameAttribute);
+      Type tableNameAttributeType = typeof(Framework.FieldTypes.TableNameAttribute);
       // LoadFrom loads the file into the current application domain, where it stays for the life
       // of the process.
       Assembly tAssembly = Assembly.LoadFrom(assemblyName);
-      Assembly naAssembly = Assembly.GetAssembly(nadAttributeType);
-      Type[] at = naAssembly.GetTypes();
-      Type atInst = null;
+      Assembly attributeAssembly = Assembly.GetAssembly(tableNameAttributeType);
+      Type[] at = attributeAssembly.GetTypes();
+      Type attributeType = null;
       foreach (Type t in at)
         if (t.Name.ToLower() == "TableNameAttribute".ToLower())
         {
-          atInst = t;
+          attributeType = t;
           break;
         }
       at = tAssembly.GetTypes();
       foreach (Type t in tAssembly.GetTypes())
       {
-        object[] obj = t.GetCustomAttributes(atInst, false);
+        object[] obj = t.GetCustomAttributes(attributeType, false);
         string sTable = null;
         if (obj.Length > 0)
         {

@@ -32,9 +32,8 @@ namespace Framework.DACCreator
     public static ArrayList InitializeDACList(Type type)
     {
       ArrayList list = new ArrayList();
-      Type tType = type;
       Type tableNameAttributeType = typeof(Framework.FieldTypes.TableNameAttribute);
-      Assembly tAssembly = Assembly.GetAssembly(tType);
+      Assembly tAssembly = Assembly.GetAssembly(type);
       Assembly attributeAssembly = Assembly.GetAssembly(tableNameAttributeType);
       Type[] at = attributeAssembly.GetTypes();
       Type attributeType = null;
@@ -46,7 +45,6 @@ namespace Framework.DACCreator
           attributeType = t;
           break;
         }
-      at = tAssembly.GetTypes();
       foreach (Type t in tAssembly.GetTypes())
       {
         object[] obj = t.GetCustomAttributes(attributeType, false);
@@ -88,7 +86,6 @@ namespace Framework.DACCreator
           attributeType = t;
           break;
         }
-      at = tAssembly.GetTypes();
       foreach (Type t in tAssembly.GetTypes())
       {
         object[] obj = t.GetCustomAttributes(attributeType, false);

@@ -170,8 +170,7 @@ namespace Framework.DACCreator
           object[] res = t.GetCustomAttributes(attributeType, false);
           if (res.Length > 0)
           {
-            string sRes = res[0].ToString();
-            return sRes;
+            return res[0].ToString();
           }
         }
       return string.Empty;
